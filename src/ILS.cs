@@ -196,6 +196,11 @@ namespace IpLocationSystem
     }
     public static class ILS
     {
+        // Where each service is asked; a run may point them elsewhere before Localize.
+        public static string IP_API_URL = "http://ip-api.com/xml";
+        public static string FREE_GEO_API_URL = "https://freegeoip.net/xml/";
+        public static string TELIZE_URL = "http://www.telize.com/geoip";
+        public static string GEO_BYTES_URL = "http://gd.geobytes.com/gd";
         static SortedDictionary<string, ILSResult> Result = new SortedDictionary<string, ILSResult>();
         public static SortedDictionary<string, ILSResult> Localize
         {
@@ -238,7 +243,7 @@ namespace IpLocationSystem
         private static ILSResult getIP_API()
         {
             ILSResult local = new ILSResult();
-            string content = GET_SPECIFIC_PAGE("http://ip-api.com/xml");
+            string content = GET_SPECIFIC_PAGE(IP_API_URL);
             local.Country = getValueFormIp_Api(content, "country");
             local.CountryCode = getValueFormIp_Api(content, "countryCode");
             local.RegionCode = getValueFormIp_Api(content, "region");
@@ -255,7 +260,7 @@ namespace IpLocationSystem
         private static ILSResult getTelize()
         {
             ILSResult local = new ILSResult();
-            string content = GET_SPECIFIC_PAGE("http://www.telize.com/geoip");
+            string content = GET_SPECIFIC_PAGE(TELIZE_URL);
             local.Country = GetValueFromJSON<string>(content, "country");
             local.CountryCode = GetValueFromJSON<string>(content, "country_code");
             local.Zip = GetValueFromJSON<string>(content, "postal_code");
@@ -271,7 +276,7 @@ namespace IpLocationSystem
         private static ILSResult getFreegeoip()
         {
             ILSResult local = new ILSResult();
-            string content = GET_SPECIFIC_PAGE("https://freegeoip.net/xml/");
+            string content = GET_SPECIFIC_PAGE(FREE_GEO_API_URL);
             local.Country = getValueFormIp_Api(content, "CountryName");
             local.CountryCode = getValueFormIp_Api(content, "countryCode");
             local.RegionCode = getValueFormIp_Api(content, "RegionCode");
@@ -288,7 +293,7 @@ namespace IpLocationSystem
             ILSResult local = new ILSResult();
             // The variables list limits the answer to the fields read below, and each name must
             // match one passed to getValueFormGeoBytes.
-            string content = GET_SPECIFIC_PAGE("http://gd.geobytes.com/gd?after=-1&variables=sGeobytesLatitude,sGeobytesLongitude,sGeobytesTimezone,sGeobytesCountry,sGeobytesIso2,sGeobytesRegion,sGeobytesAdm1Code,sGeobytesCity,sGeobytesIpAddress");
+            string content = GET_SPECIFIC_PAGE(GEO_BYTES_URL + "?after=-1&variables=sGeobytesLatitude,sGeobytesLongitude,sGeobytesTimezone,sGeobytesCountry,sGeobytesIso2,sGeobytesRegion,sGeobytesAdm1Code,sGeobytesCity,sGeobytesIpAddress");
             local.Country = getValueFormGeoBytes(content, "sGeobytesCountry");
             local.CountryCode = getValueFormGeoBytes(content, "sGeobytesIso2");
             local.RegionCode = getValueFormGeoBytes(content, "sGeobytesAdm1Code");
