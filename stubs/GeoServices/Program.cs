@@ -63,10 +63,11 @@ namespace GeoServices
         {
             HttpListenerRequest request = context.Request;
             string service = request.Url.AbsolutePath.Split('/')[1];
+            string caller = request.RemoteEndPoint.Address.ToString();
             string[] lines = File.ReadAllLines(file);
             string[] header = lines[0].Split(',');
             string[] row = lines.Skip(1).Select(line => line.Split(','))
-                .FirstOrDefault(cells => cells[0] == service && cells[1] == request.RemoteEndPoint.Address.ToString());
+                .FirstOrDefault(cells => cells[0] == service && cells[1] == caller);
             Func<(string Name, string Column), string> cell = field => row[Array.IndexOf(header, field.Column)];
             string body = "";
             if (row == null)
@@ -78,7 +79,7 @@ namespace GeoServices
             else if (service == "telize")
                 body = "{" + string.Join(",", Telize.Select(field => "\"" + field.Name + "\":\"" + cell(field) + "\"")) + "}";
             else
-                body = string.Concat(GeoBytes.Where(field => request.QueryString["variables"].Split(',').Contains(field.Name))
+                body = string.Concat(request.QueryString["variables"].Split(',').SelectMany(name => GeoBytes.Where(field => field.Name == name))
                     .Select(field => field.Name + "=\"" + cell(field) + "\";\n"));
             byte[] bytes = Encoding.UTF8.GetBytes(body);
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
