@@ -349,16 +349,18 @@ namespace IpLocationSystem
         }
         /// <summary>
         /// Does not return until the WWW request reports isDone, then hands back the raw response
-        /// text.
+        /// text and disposes the request.
         /// </summary>
         private static string GET_SPECIFIC_PAGE(string url)
         {
-            WWW www = new WWW(url);
-            while (!www.isDone)
+            using (WWW www = new WWW(url))
             {
-                WaitForSeconds waitzero = new WaitForSeconds(.5f);
+                while (!www.isDone)
+                {
+                    WaitForSeconds waitzero = new WaitForSeconds(.5f);
+                }
+                return www.text;
             }
-            return www.text;
         }
 
         /// <summary>

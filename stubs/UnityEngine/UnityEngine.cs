@@ -1,10 +1,11 @@
 // Stand-in for the Unity engine, which does not run here: only the members that ILS calls.
+using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 
 namespace UnityEngine
 {
-    public class WWW
+    public class WWW : IDisposable
     {
         static readonly HttpClient client = new HttpClient();
         readonly Task<string> request;
@@ -21,8 +22,8 @@ namespace UnityEngine
         {
             try
             {
-                HttpResponseMessage response = await client.GetAsync(url).ConfigureAwait(false);
-                return response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync().ConfigureAwait(false) : "";
+                using (HttpResponseMessage response = await client.GetAsync(url).ConfigureAwait(false))
+                    return response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync().ConfigureAwait(false) : "";
             }
             catch
             {
@@ -43,6 +44,8 @@ namespace UnityEngine
                 return request.Result;
             }
         }
+        /// <summary>Nothing is left to free: the answer is released as soon as it is read.</summary>
+        public void Dispose() { }
     }
     public class WaitForSeconds
     {
