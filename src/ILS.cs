@@ -244,17 +244,17 @@ namespace IpLocationSystem
         {
             ILSResult local = new ILSResult();
             string content = GET_SPECIFIC_PAGE(IP_API_URL);
-            local.Country = getValueFormIp_Api(content, "country");
-            local.CountryCode = getValueFormIp_Api(content, "countryCode");
-            local.RegionCode = getValueFormIp_Api(content, "region");
-            local.Region = getValueFormIp_Api(content, "regionName");
-            local.City = getValueFormIp_Api(content, "city");
-            local.Zip = getValueFormIp_Api(content, "zip");
-            local.Latitude = getValueFormIp_Api(content, "lat");
-            local.Longitude = getValueFormIp_Api(content, "lon");
-            local.Timezone = getValueFormIp_Api(content, "timezone");
-            local.Isp = getValueFormIp_Api(content, "isp");
-            local.Asn = getValueFormIp_Api(content, "as");
+            local.Country = getValueFromXml(content, "country");
+            local.CountryCode = getValueFromXml(content, "countryCode");
+            local.RegionCode = getValueFromXml(content, "region");
+            local.Region = getValueFromXml(content, "regionName");
+            local.City = getValueFromXml(content, "city");
+            local.Zip = getValueFromXml(content, "zip");
+            local.Latitude = getValueFromXml(content, "lat");
+            local.Longitude = getValueFromXml(content, "lon");
+            local.Timezone = getValueFromXml(content, "timezone");
+            local.Isp = getValueFromXml(content, "isp");
+            local.Asn = getValueFromXml(content, "as");
             return local;
         }
         private static ILSResult getTelize()
@@ -277,32 +277,32 @@ namespace IpLocationSystem
         {
             ILSResult local = new ILSResult();
             string content = GET_SPECIFIC_PAGE(FREE_GEO_API_URL);
-            local.Country = getValueFormIp_Api(content, "CountryName");
-            local.CountryCode = getValueFormIp_Api(content, "countryCode");
-            local.RegionCode = getValueFormIp_Api(content, "RegionCode");
-            local.Region = getValueFormIp_Api(content, "regionName");
-            local.City = getValueFormIp_Api(content, "City");
-            local.Zip = getValueFormIp_Api(content, "ZipCode");
-            local.Latitude = getValueFormIp_Api(content, "Latitude");
-            local.Longitude = getValueFormIp_Api(content, "Longitude");
-            local.Ip = getValueFormIp_Api(content, "Ip");
+            local.Country = getValueFromXml(content, "CountryName");
+            local.CountryCode = getValueFromXml(content, "countryCode");
+            local.RegionCode = getValueFromXml(content, "RegionCode");
+            local.Region = getValueFromXml(content, "regionName");
+            local.City = getValueFromXml(content, "City");
+            local.Zip = getValueFromXml(content, "ZipCode");
+            local.Latitude = getValueFromXml(content, "Latitude");
+            local.Longitude = getValueFromXml(content, "Longitude");
+            local.Ip = getValueFromXml(content, "Ip");
             return local;
         }
         private static ILSResult getGeobytes()
         {
             ILSResult local = new ILSResult();
             // The variables list limits the answer to the fields read below, and each name must
-            // match one passed to getValueFormGeoBytes.
+            // match one passed to getValueFromGeoBytes.
             string content = GET_SPECIFIC_PAGE(GEO_BYTES_URL + "?after=-1&variables=sGeobytesLatitude,sGeobytesLongitude,sGeobytesTimezone,sGeobytesCountry,sGeobytesIso2,sGeobytesRegion,sGeobytesAdm1Code,sGeobytesCity,sGeobytesIpAddress");
-            local.Country = getValueFormGeoBytes(content, "sGeobytesCountry");
-            local.CountryCode = getValueFormGeoBytes(content, "sGeobytesIso2");
-            local.RegionCode = getValueFormGeoBytes(content, "sGeobytesAdm1Code");
-            local.Region = getValueFormGeoBytes(content, "sGeobytesRegion");
-            local.City = getValueFormGeoBytes(content, "sGeobytesCity");
-            local.Latitude = getValueFormGeoBytes(content, "sGeobytesLatitude");
-            local.Longitude = getValueFormGeoBytes(content, "sGeobytesLongitude");
-            local.Ip = getValueFormGeoBytes(content, "sGeobytesIpAddress");
-            local.Timezone = getValueFormGeoBytes(content, "sGeobytesTimezone");
+            local.Country = getValueFromGeoBytes(content, "sGeobytesCountry");
+            local.CountryCode = getValueFromGeoBytes(content, "sGeobytesIso2");
+            local.RegionCode = getValueFromGeoBytes(content, "sGeobytesAdm1Code");
+            local.Region = getValueFromGeoBytes(content, "sGeobytesRegion");
+            local.City = getValueFromGeoBytes(content, "sGeobytesCity");
+            local.Latitude = getValueFromGeoBytes(content, "sGeobytesLatitude");
+            local.Longitude = getValueFromGeoBytes(content, "sGeobytesLongitude");
+            local.Ip = getValueFromGeoBytes(content, "sGeobytesIpAddress");
+            local.Timezone = getValueFromGeoBytes(content, "sGeobytesTimezone");
             return local;
         }
 
@@ -443,7 +443,7 @@ namespace IpLocationSystem
         /// therefore yields "". Tag matching is case sensitive, which is why the freegeoip call
         /// passes names such as "CountryName" with their exact casing.
         /// </summary>
-        private static string getValueFormIp_Api(string content, string value)
+        private static string getValueFromXml(string content, string value)
         {
             string result = "";
             result = GetValue(content, string.Format("<{0}>*</{0}>", value));
@@ -454,7 +454,7 @@ namespace IpLocationSystem
         /// Geobytes answers with assignments of the form name="value"; and the value is taken
         /// between =" and the following ";.
         /// </summary>
-        private static string getValueFormGeoBytes(string content, string value)
+        private static string getValueFromGeoBytes(string content, string value)
         {
             string result = "";
             result = GetValue(content, string.Format("{0}=\"*\";", value));
