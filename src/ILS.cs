@@ -222,7 +222,7 @@ namespace IpLocationSystem
             {
                 // All four requests run one after another on the calling thread, so one refresh
                 // waits for every service in turn.
-                ILSResult ipresult = getIP_API(), freegeo = getFreegeoip(), tres = getTelize(), geobytes = getGeobytes(), all = joinILSResultsToOne(geobytes, tres, freegeo, ipresult);
+                ILSResult ipresult = getIP_API(), freegeo = getFreegeoip(), telize = getTelize(), geobytes = getGeobytes(), all = joinILSResultsToOne(geobytes, telize, freegeo, ipresult);
 
                 // A new dictionary is assigned rather than the old one refilled. Callers that kept
                 // the previous dictionary still see the old snapshot.
@@ -230,7 +230,7 @@ namespace IpLocationSystem
                 Result.Clear();
                 Result.Add("IP_API", ipresult);
                 Result.Add("FREE_GEO_API", freegeo);
-                Result.Add("TELIZE", tres);
+                Result.Add("TELIZE", telize);
                 Result.Add("GEO_BYTES", geobytes);
                 // SortedDictionary orders keys alphabetically, so enumeration yields ALL,
                 // FREE_GEO_API, GEO_BYTES, IP_API, TELIZE, whatever the insertion order.
