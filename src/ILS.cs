@@ -403,16 +403,16 @@ namespace IpLocationSystem
         }
 
         /// <summary>
-        /// serchString holds both markers joined by splitChar, e.g. "&lt;zip&gt;*&lt;/zip&gt;". If
+        /// searchString holds both markers joined by splitChar, e.g. "&lt;zip&gt;*&lt;/zip&gt;". If
         /// there is no separator, indexing [1] throws, and the catch returns "".
         /// </summary>
-        private static string GetValue(string Content, string serchString, char splitChar = '*')
+        private static string GetValue(string Content, string searchString, char splitChar = '*')
         {
             try
             {
-                string[] tempSerch = serchString.Split(splitChar);
-                string start = tempSerch[0];
-                string stop = tempSerch[1];
+                string[] tempSearch = searchString.Split(splitChar);
+                string start = tempSearch[0];
+                string stop = tempSearch[1];
                 return GetValue(Content, start, stop);
             }
             catch { }
