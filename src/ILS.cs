@@ -218,7 +218,7 @@ namespace IpLocationSystem
         static void localize()
         {
             //get data every 5 minutes
-            if (DateTime.Now.Subtract(ILS.lasttime).TotalMinutes >= 5)
+            if (DateTime.Now.Subtract(lasttime).TotalMinutes >= 5)
             {
                 // All four requests run one after another on the calling thread, so one refresh
                 // waits for every service in turn.
@@ -227,7 +227,6 @@ namespace IpLocationSystem
                 // A new dictionary is assigned rather than the old one refilled. Callers that kept
                 // the previous dictionary still see the old snapshot.
                 Result = new SortedDictionary<string, ILSResult>();
-                Result.Clear();
                 Result.Add("IP_API", ipresult);
                 Result.Add("FREE_GEO_API", freegeo);
                 Result.Add("TELIZE", telize);
@@ -236,7 +235,7 @@ namespace IpLocationSystem
                 // FREE_GEO_API, GEO_BYTES, IP_API, TELIZE, whatever the insertion order.
                 Result.Add("ALL", all);
 
-                ILS.lasttime = DateTime.Now;
+                lasttime = DateTime.Now;
             }
         }
 
@@ -371,7 +370,6 @@ namespace IpLocationSystem
         /// </summary>
         private static string GetValue(string Content, string Start, string Stop)
         {
-            string result = "";
             try
             {
                 if (!String.IsNullOrEmpty(Content) && Content.Contains(Start) && Content.Contains(Stop))
@@ -380,12 +378,11 @@ namespace IpLocationSystem
                     // Stop is searched only after the end of Start, so a Stop that also appears
                     // earlier in Content does not cut the value short.
                     int lengthTemp = Content.IndexOf(Stop, startIndexTemp) - startIndexTemp;
-                    string resultTemp = Content.Substring(startIndexTemp, lengthTemp);
-                    return resultTemp;
+                    return Content.Substring(startIndexTemp, lengthTemp);
                 }
             }
             catch { }
-            return result;
+            return "";
         }
 
         /// <summary>
@@ -429,9 +426,9 @@ namespace IpLocationSystem
             try
             {
                 string value = GetValue(content, value_key + "\":\"*\",\"");
-                if (value != "" && value != string.Empty && value != null)
+                if (value != "" && value != null)
                 {
-                    return (T)((object)value);
+                    return (T)(object)value;
                 }
             }
             catch { }
@@ -445,8 +442,7 @@ namespace IpLocationSystem
         /// </summary>
         private static string getValueFromXml(string content, string value)
         {
-            string result = "";
-            result = GetValue(content, string.Format("<{0}>*</{0}>", value));
+            string result = GetValue(content, string.Format("<{0}>*</{0}>", value));
             result = GetValue(result, "<![CDATA[*]]>");
             return result;
         }
@@ -456,9 +452,7 @@ namespace IpLocationSystem
         /// </summary>
         private static string getValueFromGeoBytes(string content, string value)
         {
-            string result = "";
-            result = GetValue(content, string.Format("{0}=\"*\";", value));
-            return result;
+            return GetValue(content, string.Format("{0}=\"*\";", value));
         }
     }
 }
